@@ -38,20 +38,20 @@ internal static class Launcher {
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             AppInfo.DataDir);
         
-        return Fallback(gameUrl, appData, indexPath, dryRun);
+        return Launch(gameUrl, appData, indexPath, dryRun);
     }
     
     /// <summary>
     /// 启动模式（Edge/Chrome App模式，最后用默认浏览器）
     /// </summary>
-    static int Fallback(string gameUrl, string appData, string indexPath, bool dryRun) {
+    static int Launch(string gameUrl, string appData, string indexPath, bool dryRun) {
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         // On 32-bit Windows ProgramFiles(x86) is unset, so both Program Files entries resolve to
         // the same folder and are just probed twice.
         string programFilesX86 = Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? programFiles;
 
-        string[][] all = new string[][] {
+        string[][] browsers = new string[][] {
             /* Edge: （顺序：x86/64 > Native > user local） */
             new string[] {"edge", Path.Combine(programFilesX86, @"Microsoft\Edge\Application\msedge.exe")},
             new string[] {"edge", Path.Combine(programFiles, @"Microsoft\Edge\Application\msedge.exe")},
@@ -62,7 +62,7 @@ internal static class Launcher {
             new string[] {"chrome", Path.Combine(localAppData, @"Google\Chrome\Application\chrome.exe")}
         };
 
-        foreach (string[] pair in all) {
+        foreach (string[] pair in browsers) {
             if (File.Exists(pair[1])) {
                 // Each browser gets its own profile under LocalApplicationData, so Edge and Chrome
                 // never share a user-data-dir and the game's storage stays apart from the user's
